@@ -844,6 +844,7 @@ namespace QuanoFen
             XmlDoc.Load(((HttpWebResponse)ResponseObject).GetResponseStream());
             try
             {
+                RunAsBetaTester(XmlDoc);
                 if (CheckForUpdates(XmlDoc))
                 {
                     Invoke(new Action(() =>

@@ -7,3 +7,6 @@ mcs -nologo -target:library -out:bin/PresentationCore.dll PresentationCore.cs
 mcs -nologo -target:library -out:bin/PresentationFramework.dll -r:bin/PresentationCore.dll -r:System.Windows.Forms.dll PresentationFramework.cs
 mcs -nologo -target:library -out:bin/WindowsFormsIntegration.dll -r:bin/PresentationCore.dll -r:System.Windows.Forms.dll WindowsFormsIntegration.cs
 gcc -shared -fPIC -o bin/libuser32.so user32.c
+mcs -nologo -out:bin/CoDWaW.exe StandIn.cs
+cp bin/CoDWaW.exe bin/cmd.exe
+cp xdg-open bin/
