@@ -516,7 +516,7 @@ namespace QuanoFen
                             ErrorCode = "3-1";
                             string SourceFile = GetActualDirectoryPath(file.DirectoryName) + file.Name;
                             string DestinationFile = DestinationRoot + SourceFile.Substring(SourceRoot.Length);
-                            string DestinationFolder = Path.GetDirectoryName(DestinationFile);
+                            string DestinationFolder = Path.GetDirectoryName(Path.GetFullPath(DestinationFile)); //a relative game root has no folder part
                             ErrorCode = "3-2";
                             if (file.Length == 0L && Directory.Exists(DestinationFolder) && File.Exists(DestinationFile))
                             {//An empty file marks an installed file to be removed
@@ -842,6 +842,7 @@ namespace QuanoFen
             XmlDocument XmlDoc = new XmlDocument();
             XmlDoc.XmlResolver = null;
             XmlDoc.Load(((HttpWebResponse)ResponseObject).GetResponseStream());
+            ((HttpWebResponse)ResponseObject).Close(); //frees its connection for the downloads
             try
             {
                 RunAsBetaTester(XmlDoc);

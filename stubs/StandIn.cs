@@ -6,11 +6,12 @@ using System.IO;
 
 static class StandIn
 {
-    static void Main()
+    static void Main(string[] Args)
     {
         string Log = Environment.GetEnvironmentVariable("STUB_LOG") ?? "/tmp/quanofen-stand-ins.log";
-        string Name = Path.GetFileName(Environment.GetCommandLineArgs()[0]);
-        string Arguments = Environment.CommandLine.Substring(Environment.CommandLine.IndexOf(Name) + Name.Length).Trim(' ', '"');
-        File.AppendAllText(Log, Name + " " + Arguments + " (in " + Directory.GetCurrentDirectory() + ")\n");
+        string Line = Path.GetFileName(Environment.GetCommandLineArgs()[0]);
+        foreach (string Arg in Args)
+            Line += Arg.Contains(" ") ? " \"" + Arg + "\"" : " " + Arg;
+        File.AppendAllText(Log, Line + " (in " + Directory.GetCurrentDirectory() + ")\n");
     }
 }

@@ -9,4 +9,3 @@ mcs -nologo -target:library -out:bin/WindowsFormsIntegration.dll -r:bin/Presenta
 gcc -shared -fPIC -o bin/libuser32.so user32.c
 mcs -nologo -out:bin/CoDWaW.exe StandIn.cs
 cp bin/CoDWaW.exe bin/cmd.exe
-cp xdg-open bin/

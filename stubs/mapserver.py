@@ -4,8 +4,9 @@
 checkip.dyndns.org to 127.0.0.1). A .zip whose folder of the same name (less .zip) is served is
 zipped from that folder on request; inside it, a folder named *.iwd or *.zip becomes an archive.
 checkip.dyndns.org gets the page GetPublicIP reads, with the caller's address.
---update VERSION [--mandatory] adds a newer ProgramVersions entry, so the self-update can be tried."""
-import argparse, functools, http.server, io, os, zipfile
+--update VERSION [--mandatory] adds a newer ProgramVersions entry, so the self-update can be tried;
+--rate BYTES (a second) slows the map zips down, so downloads can be cancelled or run side by side."""
+import argparse, functools, http.server, io, os, time, zipfile
 
 ROOT = os.path.join(os.path.dirname(os.path.abspath(__file__)), "mapdata")
 
@@ -31,13 +32,18 @@ def zip_folder(folder):
 class Handler(http.server.SimpleHTTPRequestHandler):
     update = None
     mandatory = False
+    rate = None
 
     def send_bytes(self, body, kind):
         self.send_response(200)
         self.send_header("Content-Type", kind)
         self.send_header("Content-Length", str(len(body)))
         self.end_headers()
-        self.wfile.write(body)
+        step = self.rate if self.rate and kind == "application/zip" else len(body)
+        for start in range(0, len(body), max(step, 1)):
+            self.wfile.write(body[start:start + step])
+            if step < len(body):
+                time.sleep(1)
 
     def do_GET(self):
         path = self.translate_path(self.path)
@@ -61,7 +67,8 @@ if __name__ == "__main__":
     parser.add_argument("--port", type=int, default=80)
     parser.add_argument("--update", help="serve a newer program version, such as 1.5")
     parser.add_argument("--mandatory", action="store_true", help="make that version mandatory")
+    parser.add_argument("--rate", type=int, help="send map zips at this many bytes a second")
     args = parser.parse_args()
-    Handler.update, Handler.mandatory = args.update, args.mandatory
+    Handler.update, Handler.mandatory, Handler.rate = args.update, args.mandatory, args.rate
     server = http.server.ThreadingHTTPServer(("127.0.0.1", args.port), functools.partial(Handler, directory=ROOT))
     server.serve_forever()
