@@ -1,5 +1,6 @@
 #!/usr/bin/env bash
-# Builds the stand-ins that QuanoFen needs under Mono into stubs/bin: the WPF assemblies and user32.
+# Builds the stand-ins that QuanoFen needs under Mono into stubs/bin: the WPF assemblies and user32, placed
+# beside the exe, and the game and cmd.exe, which the start command puts in the game root and on the PATH.
 set -e
 cd "$(dirname "$0")"
 mkdir -p bin
