@@ -227,11 +227,13 @@ namespace QuanoFen.Tests
                     Assert.True(FormHarness.WaitFor(() => Launchable().SequenceEqual(new[] { "pelveto_nacht" })), "the mods folder watch missed a new folder");
 
                     MenuItem Map = App.Ui(() => App.Form.Menu.MenuItems[1].MenuItems[0].MenuItems[0]);
-                    App.Ui(() => Map.MenuItems[0].PerformClick());
-                    App.Ui(() => Map.MenuItems[1].PerformClick());
-                    Assert.True(FormHarness.WaitFor(() => File.Exists(GameRoot + "stand-ins.log") && File.ReadAllLines(GameRoot + "stand-ins.log").Length == 2));
+                    for (int Item = 0; Item < 2; Item++) //Launch, Launch Into Solo
+                    {
+                        App.Ui(() => Map.MenuItems[Item].PerformClick());
+                        Assert.True(FormHarness.WaitFor(() => File.Exists(GameRoot + "stand-ins.log") && File.ReadAllLines(GameRoot + "stand-ins.log").Length == Item + 1), "the game was not started");
+                    }
                     Assert.Equal(new[] { "CoDWaW.exe +set fs_game mods/pelveto_nacht (in " + GameRoot.TrimEnd('/') + ")",
-                        "CoDWaW.exe +set fs_game mods/pelveto_nacht +map pelveto_nacht (in " + GameRoot.TrimEnd('/') + ")" }, File.ReadAllLines(GameRoot + "stand-ins.log").OrderBy(l => l.Length));
+                        "CoDWaW.exe +set fs_game mods/pelveto_nacht +map pelveto_nacht (in " + GameRoot.TrimEnd('/') + ")" }, File.ReadAllLines(GameRoot + "stand-ins.log"));
 
                     File.Delete(GameRoot + "CoDWaW.exe");
                     App.Ui(() => Map.MenuItems[0].PerformClick());

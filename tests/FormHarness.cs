@@ -67,11 +67,13 @@ namespace QuanoFen.Tests
 
         public T Ui<T>(Func<T> Work)
         {
-            return (T)Form.Invoke(Work);
+            IAsyncResult Result = Form.BeginInvoke(Work);
+            Assert.True(Result.AsyncWaitHandle.WaitOne(20000), "the UI thread did not answer\nDialogs: " + string.Join("\n", Dialogs));
+            return (T)Form.EndInvoke(Result);
         }
         public void Ui(Action Work)
         {
-            Form.Invoke(Work);
+            Ui(() => { Work(); return true; });
         }
 
         public T Get<T>(string Name)
@@ -130,6 +132,7 @@ namespace QuanoFen.Tests
 
         public void Dispose()
         {
+            Get<Thread>("StartupThread").Join(20000); //it shows its messages on the form
             Ui(() =>
             {
                 foreach (MapInfo Map in Get<List<MapInfo>>("Maps"))
