@@ -6,6 +6,8 @@
 # --update 1.5 [--mandatory] or --rate 100. The stand-ins record what they are handed in game/stand-ins.log.
 set -e
 root=$(cd "$(dirname "$0")/.." && pwd)
+dpkg -s mono-complete xvfb fonts-liberation >/dev/null 2>&1 ||
+    { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete xvfb fonts-liberation; }
 bash "$root/stubs/build.sh"
 dotnet build "$root/src" -nologo -v q
 for host in mapmanager.example checkip.dyndns.org; do
