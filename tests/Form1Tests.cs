@@ -162,19 +162,15 @@ namespace QuanoFen.Tests
         {
             using (FormHarness App = new FormHarness())
             {
-                App.SortSampleXml(MapServer.Slow);
-                App.Select("Nacht der PELVETO v1.0");
+                App.StartSlowDownload();
+                App.Click("DownloadSelectedMapButton");
+                App.SawDialog("This map is already being updated.");
+                App.Click("CancelSelectedDownloadButton");
+
                 Globals.ActiveDownloadCount = 2;
                 App.Click("DownloadSelectedMapButton");
                 Globals.ActiveDownloadCount = 0;
                 App.SawDialog("Only 2 downloads may be active at once.");
-
-                DownloadingUtility Downloader = App.Get<List<MapInfo>>("Maps")[0].Downloader;
-                App.Click("DownloadSelectedMapButton");
-                Assert.True(FormHarness.WaitFor(() => Downloader.DownloadIsActive));
-                App.Click("DownloadSelectedMapButton");
-                App.SawDialog("This map is already being updated.");
-                App.Click("CancelSelectedDownloadButton");
 
                 App.Select("Verruckt Featured v1.0"); //a featured map opens its topic instead
                 App.Click("DownloadSelectedMapButton");
@@ -194,10 +190,7 @@ namespace QuanoFen.Tests
         {
             using (FormHarness App = new FormHarness())
             {
-                App.SortSampleXml(MapServer.Slow);
-                App.Select("Nacht der PELVETO v1.0");
-                App.Click("DownloadSelectedMapButton");
-                Assert.True(FormHarness.WaitFor(() => App.Text("ProgressBarInfo").Contains("% Done at ")));
+                App.StartSlowDownload();
                 Assert.True(File.Exists(App.Form.TempSavePath + "pelveto_nacht_1.0.zip"));
                 App.Click("CancelSelectedDownloadButton");
                 Assert.True(FormHarness.WaitFor(() => App.Text("ProgressBarInfo") == "No active downloads for this map."));
@@ -266,10 +259,7 @@ namespace QuanoFen.Tests
         {
             using (FormHarness App = new FormHarness())
             {
-                App.SortSampleXml(MapServer.Slow);
-                App.Select("Nacht der PELVETO v1.0");
-                App.Click("DownloadSelectedMapButton");
-                Assert.True(FormHarness.WaitFor(() => App.Get<List<MapInfo>>("Maps")[0].Downloader.DownloadIsActive));
+                App.StartSlowDownload();
                 FormClosingEventArgs Closing = new FormClosingEventArgs(CloseReason.UserClosing, false);
                 App.Answer = DialogResult.No;
                 App.Call("Form1_FormClosing", null, Closing);

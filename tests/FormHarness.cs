@@ -104,6 +104,16 @@ namespace QuanoFen.Tests
             Set("IsBetaTester", BetaTester);
             Call("SortXml", Server.SampleXml());
         }
+        //Starts downloading the first map from the slow server, as a click on Download does
+        public DownloadingUtility StartSlowDownload()
+        {
+            SortSampleXml(MapServer.Slow);
+            Select("Nacht der PELVETO v1.0");
+            Click("DownloadSelectedMapButton");
+            DownloadingUtility Downloader = Get<List<MapInfo>>("Maps")[0].Downloader;
+            Assert.True(WaitFor(() => Downloader.DownloadIsActive && Text("ProgressBarInfo").Contains("% Done at ")));
+            return Downloader;
+        }
         public List<string> Nodes()
         {
             return Ui(() => Get<TreeView>("MapListView").Nodes.Cast<TreeNode>()
