@@ -114,18 +114,18 @@ namespace QuanoFen.Tests
             Assert.True(WaitFor(() => Downloader.DownloadIsActive && Text("ProgressBarInfo").Contains("% Done at ")));
             return Downloader;
         }
+        //The list's nodes and their children, on the UI thread
+        private IEnumerable<TreeNode> AllNodes()
+        {
+            return Get<TreeView>("MapListView").Nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(n.Nodes.Cast<TreeNode>()));
+        }
         public List<string> Nodes()
         {
-            return Ui(() => Get<TreeView>("MapListView").Nodes.Cast<TreeNode>()
-                .SelectMany(n => new[] { n }.Concat(n.Nodes.Cast<TreeNode>())).Select(n => n.Text).ToList());
+            return Ui(() => AllNodes().Select(n => n.Text).ToList());
         }
         public void Select(string NodeText)
         {
-            Ui(() =>
-            {
-                TreeView View = Get<TreeView>("MapListView");
-                View.SelectedNode = View.Nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(n.Nodes.Cast<TreeNode>())).First(n => n.Text == NodeText);
-            });
+            Ui(() => Get<TreeView>("MapListView").SelectedNode = AllNodes().First(n => n.Text == NodeText));
         }
 
         public static bool WaitFor(Func<bool> Condition, int Milliseconds = 20000)
