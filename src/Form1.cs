@@ -554,6 +554,7 @@ namespace QuanoFen
             }
             catch (Exception)
             {
+                MapVersion.Parent.Installing = false;
                 if (ErrorCode != "6" && ErrorCode != "7")
                     Messages["InstallMapFail"].ShowMessage(this, "Error Code - Please show this to [PELVETO]Synovo:\n" + ErrorCode);
             }
@@ -694,7 +695,7 @@ namespace QuanoFen
                 }
                 base.Invoke(Invoker);
             }
-            catch (Exception)
+            catch (Exception) when (!IsHandleCreated) //the form is gone; the action's own exceptions reach the caller
             {
 
             }
@@ -753,6 +754,8 @@ namespace QuanoFen
         {
             RegistryKey CoDHKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Activision\Call of Duty WAW");
             string CoDRoot = CoDHKey == null ? "" : Convert.ToString(CoDHKey.GetValue(@"InstallPath"));
+            if (CoDHKey != null)
+                CoDHKey.Close();
             if (String.IsNullOrWhiteSpace(CoDRoot))
                 CoDRoot = ""; //use relative path
             return GetActualDirectoryPath(CoDRoot);
@@ -761,6 +764,8 @@ namespace QuanoFen
         {
             RegistryKey CoDHKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Activision\Call of Duty WAW");
             string CoDExe = CoDHKey == null ? "" : Convert.ToString(CoDHKey.GetValue(@"EXEStringS"));
+            if (CoDHKey != null)
+                CoDHKey.Close();
             if (String.IsNullOrWhiteSpace(CoDExe))
                 CoDExe = "";
             return CoDExe;
@@ -839,12 +844,12 @@ namespace QuanoFen
                 {
                     ProgressBarInfo.Text = "Reading...";
                 }));
-            XmlDocument XmlDoc = new XmlDocument();
-            XmlDoc.XmlResolver = null;
-            XmlDoc.Load(((HttpWebResponse)ResponseObject).GetResponseStream());
-            ((HttpWebResponse)ResponseObject).Close(); //frees its connection for the downloads
             try
             {
+                XmlDocument XmlDoc = new XmlDocument();
+                XmlDoc.XmlResolver = null;
+                XmlDoc.Load(((HttpWebResponse)ResponseObject).GetResponseStream());
+                ((HttpWebResponse)ResponseObject).Close(); //frees its connection for the downloads
                 RunAsBetaTester(XmlDoc);
                 if (CheckForUpdates(XmlDoc))
                 {
@@ -874,7 +879,7 @@ namespace QuanoFen
                     ProgressBarInfo.Text = "Error: Could not read the server data.";
                 }));
                 Cursor.Current = Cursors.Arrow;
-                HandleControls(false);
+                Invoke(new Action(() => HandleControls(false)));
                 System.Windows.Forms.MessageBox.Show(e.ToString());
                 return;
             }
@@ -927,6 +932,7 @@ namespace QuanoFen
                     foreach (XmlElement maps in map.GetElementsByTagName("Update"))
                     {
                         MapVersions MapVersion = new MapVersions();
+                        skip = false;
                         try
                         {
                             MapVersion.Description = maps.Attributes["Description"].InnerXml;
@@ -1078,14 +1084,14 @@ namespace QuanoFen
             DisableXButton(true);
             string CurrExePath = System.Windows.Forms.Application.ExecutablePath;
 
-            string MoveExe = GetActualDirectoryPath(Directory.GetCurrentDirectory()) + "Program Update.exe";
+            string MoveExe = GetActualDirectoryPath(Path.GetDirectoryName(CurrExePath)) + "Program Update.exe";
             string RenameToExe = Path.ChangeExtension(Path.GetFileName(CurrExePath), ".exe");
 
             string cmds = "";
             cmds += "/C ping 1.1.1.1 -n 1 -w 1500 > NUL & ";
             if(File.Exists(CurrExePath))
                 cmds += "Del \"" + CurrExePath + "\" & ";
-            cmds += "move \"" + TempSavePath + "Program Update.exe\" \"" + Directory.GetCurrentDirectory() + "\" & ";
+            cmds += "move \"" + TempSavePath + "Program Update.exe\" \"" + Path.GetDirectoryName(CurrExePath) + "\" & ";
             cmds += "rename \"" + MoveExe + "\" \"" + RenameToExe + "\" & ";
             cmds += "\"" + CurrExePath + "\"";
 
@@ -1108,12 +1114,13 @@ namespace QuanoFen
         private void DownloadMapImage(int MapIndex)
         {
             string ImageLink = Maps[MapIndex].MapImageLink;
+            WebResponse webresponse = null;
             try
             {
                 WebRequest webrequest = WebRequest.Create(ImageLink);
                 webrequest.Proxy = null;
                 webrequest.Timeout = 15000; //15sec timeout
-                WebResponse webresponse = webrequest.GetResponse();
+                webresponse = webrequest.GetResponse();
                 Stream stream = webresponse.GetResponseStream();
 
                 Image Image = Image.FromStream(stream);
@@ -1124,6 +1131,8 @@ namespace QuanoFen
             }
             catch (Exception)
             {
+                if (webresponse != null)
+                    webresponse.Close();
                 Maps[MapIndex].MapImage = Properties.Resources.image_not_found;
             }
             Invoke(new Action(() =>
@@ -1279,7 +1288,9 @@ namespace QuanoFen
 
         private void RunAsBetaTester(XmlDocument XMLFile)
         {
-            string IP = GetPublicIP();
+            string IP;
+            try { IP = GetPublicIP(); }
+            catch (Exception) { return; } //no address, as when the check is redirected
             if (IP == null) return;
             XmlNodeList BetaTestList;
 

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
+using System.Xml;
 using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
 
@@ -21,7 +23,7 @@ namespace QuanoFen.Tests
         }
 
         [Fact]
-        public void StartUp_CreatesTheMissingModsFolder_AndTellsWhenTheServerCanNotBeReached()
+        public void StartUp_CreatesTheMissingModsFolder_TellsWhenTheServerCanNotBeReached_AndWhenItsDataHasNoMaps()
         {
             using (FormHarness App = new FormHarness(CreateModsFolder: false, FirstAnswer: DialogResult.Yes))
             {
@@ -29,6 +31,14 @@ namespace QuanoFen.Tests
                 Assert.True(Directory.Exists(App.ModsFolder));
                 App.SawDialog("Connection Error");
                 Assert.Equal("Error: Could not reach the server.", App.Text("ProgressBarInfo"));
+
+                //the start-up thread hands the data to SortXml through Form1's Invoke; what SortXml throws must reach its catch
+                XmlDocument NoMaps = new XmlDocument();
+                NoMaps.LoadXml("<UMM />");
+                Action SortNoMaps = () => typeof(Form1).GetMethod("SortXml", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(App.Form, new object[] { NoMaps });
+                MethodInfo Invoke = typeof(Form1).GetMethod("Invoke", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(Action) }, null);
+                Exception Thrown = Record.Exception(() => Invoke.Invoke(App.Form, new object[] { SortNoMaps }));
+                Assert.IsType<NullReferenceException>(Thrown?.GetBaseException());
             }
         }
 
