@@ -686,14 +686,9 @@ namespace QuanoFen
         }
         private void Invoke(Action invoke)
         {
-            MethodInvoker Invoker = null;
             try
             {
-                if (Invoker == null)
-                {
-                    Invoker = new MethodInvoker(() => invoke());
-                }
-                base.Invoke(Invoker);
+                base.Invoke(new MethodInvoker(() => invoke()));
             }
             catch (Exception) when (!IsHandleCreated) //the form is gone; the action's own exceptions reach the caller
             {
