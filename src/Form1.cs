@@ -666,17 +666,17 @@ namespace QuanoFen
             DownloadSelectedMapButton.Enabled = on;
         }
         //Other methods
-        private object CheckConnectionTo(string website)
+        private WebResponse CheckConnectionTo(string website)
         {
             Computer PC = new Computer();
             if (!PC.Network.IsAvailable) return null;
-            WebRequest url = WebRequest.Create(new Uri(website));
-            url.Timeout = 15000; //15sec timeout
-            url.Proxy = null;
+            WebRequest request = WebRequest.Create(new Uri(website));
+            request.Timeout = 15000; //15sec timeout
+            request.Proxy = null;
             WebResponse response = null;
             try
             {
-                response = url.GetResponse();
+                response = request.GetResponse();
             }
             catch (Exception)
             {
@@ -821,11 +821,11 @@ namespace QuanoFen
         #region Download XML, Prep Files and Software
         private void DownloadXml() //where PELVETO maps are downloaded
         {
-            object ResponseObject = CheckConnectionTo(XML_DOWNLOAD);
+            WebResponse Response = CheckConnectionTo(XML_DOWNLOAD);
 
             Thread.Sleep(1000); //a delay just to look cool!! sadly its just for me, lol. It takes a while for xml to download, but it is cool (thats the excuse im going with)
 
-            if (ResponseObject == null)
+            if (Response == null)
             {
                 Invoke(new Action(() =>
                     {
@@ -843,8 +843,8 @@ namespace QuanoFen
             {
                 XmlDocument XmlDoc = new XmlDocument();
                 XmlDoc.XmlResolver = null;
-                XmlDoc.Load(((HttpWebResponse)ResponseObject).GetResponseStream());
-                ((HttpWebResponse)ResponseObject).Close(); //frees its connection for the downloads
+                XmlDoc.Load(Response.GetResponseStream());
+                Response.Close(); //frees its connection for the downloads
                 RunAsBetaTester(XmlDoc);
                 if (CheckForUpdates(XmlDoc))
                 {
