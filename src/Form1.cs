@@ -1118,8 +1118,7 @@ namespace QuanoFen
                 webresponse = webrequest.GetResponse();
                 Stream stream = webresponse.GetResponseStream();
 
-                Image Image = Image.FromStream(stream);
-                Maps[MapIndex].MapImage = Image;
+                Maps[MapIndex].MapImage = Image.FromStream(stream);
 
                 stream.Dispose();
                 webresponse.Close();
@@ -1135,10 +1134,10 @@ namespace QuanoFen
                     Maps[MapIndex].DoneLoadingImage = true;
                     if (!MapIsSelected())
                         return;
-                    MapVersions Downloading = (MapVersions)MapListView.SelectedNode.Tag;
-                    if (Downloading.Parent == Maps[MapIndex])
+                    MapVersions SelectedNodeVersion = (MapVersions)MapListView.SelectedNode.Tag;
+                    if (SelectedNodeVersion.Parent == Maps[MapIndex])
                     {
-                        MapPicture.Image = Downloading.Parent.MapImage;
+                        MapPicture.Image = SelectedNodeVersion.Parent.MapImage;
                         MapPicture.SizeMode = PictureBoxSizeMode.StretchImage;
                     }
                     return;
