@@ -924,18 +924,18 @@ namespace QuanoFen
                 if (!skip)
                 {
                     int version_count = 0;
-                    foreach (XmlElement maps in map.GetElementsByTagName("Update"))
+                    foreach (XmlElement update in map.GetElementsByTagName("Update"))
                     {
                         MapVersions MapVersion = new MapVersions();
                         skip = false;
                         try
                         {
-                            MapVersion.Description = maps.Attributes["Description"].InnerXml;
-                            MapVersion.DownloadLink = maps.Attributes["Link"].InnerXml;
-                            MapVersion.MD5 = maps.Attributes["MD5"].InnerXml;
+                            MapVersion.Description = update.Attributes["Description"].InnerXml;
+                            MapVersion.DownloadLink = update.Attributes["Link"].InnerXml;
+                            MapVersion.MD5 = update.Attributes["MD5"].InnerXml;
 
                             float x;
-                            float.TryParse(maps.Attributes["Version"].InnerXml, System.Globalization.NumberStyles.Any,
+                            float.TryParse(update.Attributes["Version"].InnerXml, System.Globalization.NumberStyles.Any,
                                 CurrentCultureInfo, out x);
                             MapVersion.Version = x;
                             MapVersion.VersionIndex = version_count;
@@ -1177,11 +1177,11 @@ namespace QuanoFen
                     continue;
                 if (map.Installing)
                     continue; //means its either about to get uninstalled or installed.
-                string mdd5 = MD5Complete.GetMD5File(ModsFolder + map.MapName + @"\" + map.PatchFFName);
+                string InstalledMD5 = MD5Complete.GetMD5File(ModsFolder + map.MapName + @"\" + map.PatchFFName);
                 int VersionIndex = -1;
                 for (int i = 0; i < map.Versions.Count; i++)
                 {
-                    if (map.Versions[i].MD5 == mdd5)
+                    if (map.Versions[i].MD5 == InstalledMD5)
                         VersionIndex = i;
                 }
                 if (VersionIndex != map.Versions.Count - 1) // if they arent updated, or not installed at all. 
